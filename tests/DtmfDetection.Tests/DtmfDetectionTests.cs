@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Xunit;
@@ -23,22 +24,14 @@ namespace RalneDor.Tests
         // Each key as a 100 ms tone pair followed by 60 ms of silence
         private static short[] Keys(string keys)
         {
-            short[] s = new short[0];
+            List<short> s = new List<short>();
             foreach (char c in keys)
             {
                 int k = "123A456B789C*0#D".IndexOf(c);
-                s = Concat(s, Tone(Low[k / 4], High[k % 4], 100, 8000));
-                s = Concat(s, new short[480]);
+                s.AddRange(Tone(Low[k / 4], High[k % 4], 100, 8000));
+                s.AddRange(new short[480]);
             }
-            return s;
-        }
-
-        private static short[] Concat(short[] a, short[] b)
-        {
-            short[] s = new short[a.Length + b.Length];
-            a.CopyTo(s, 0);
-            b.CopyTo(s, a.Length);
-            return s;
+            return s.ToArray();
         }
 
         private static string Save(string name, byte[] bytes)
