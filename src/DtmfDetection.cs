@@ -216,7 +216,7 @@ namespace RalneDor
                 if (k > 5)   // tone
                 {
                     if (k == run) { stable++; r2 = r1; r1 = ratio; }
-                    else { run = k; stable = 1; r1 = ratio; r2 = -1; }
+                    else { run = k; stable = 1; r1 = ratio; r2 = -1; emitted = false; }
 
                     // A key is appended once per run of matching blocks. A key held for many
                     // blocks still yields one character, and a repeated key needs at least one

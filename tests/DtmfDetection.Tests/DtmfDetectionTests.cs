@@ -130,6 +130,10 @@ namespace RalneDor.Tests
         {
             Assert.Equal("9", Run(Tone(852, 1477, 1000, 8000)));
             Assert.Equal("99", Run(Keys("99")));
+            // a different key straight after, on a block boundary, with no gap
+            List<short> s = new List<short>(Tone(852, 1477, 205, 8000));
+            s.AddRange(Tone(697, 1209, 205, 8000));
+            Assert.Equal("91", Run(s.ToArray()));
         }
 
         [Fact]
