@@ -54,8 +54,8 @@ namespace RalneDor
             if (fileLength > 536870912L) return false;
 
             bool isRiff = fileLength >= 12 &&
-                          file[0] == (byte)'R' && file[1] == (byte)'I' && file[2] == (byte)'F' && file[3] == (byte)'F' &&
-                          file[8] == (byte)'W' && file[9] == (byte)'A' && file[10] == (byte)'V' && file[11] == (byte)'E';
+                          file[0] == 'R' && file[1] == 'I' && file[2] == 'F' && file[3] == 'F' &&
+                          file[8] == 'W' && file[9] == 'A' && file[10] == 'V' && file[11] == 'E';
             if (isRiff)
             {
                 // walk the chunks until the data chunk
