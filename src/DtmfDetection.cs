@@ -121,17 +121,17 @@ namespace RalneDor
         // detector-side Goertzel re-estimate at an explicit Hz (narrowband check)
         private static double GoertzelFreq(short[] x, int offset, int n, double fHz)
         {
-            double coef = 2.0 * Math.Cos(2.0 * Math.PI * fHz / SR);
+            double c = 2.0 * Math.Cos(2.0 * Math.PI * fHz / SR);
             double q1 = 0, q2 = 0, q0 = 0;
             double nm1 = n - 1;
             for (int i = 0; i < n; i++)
             {
                 double w = 0.5 * (1.0 - Math.Cos(2.0 * Math.PI * i / nm1));
-                q0 = x[offset + i] * w + coef * q1 - q2;
+                q0 = x[offset + i] * w + c * q1 - q2;
                 q2 = q1;
                 q1 = q0;
             }
-            return q1 * q1 + q2 * q2 - coef * q1 * q2;
+            return q1 * q1 + q2 * q2 - c * q1 * q2;
         }
 
         private static bool NarrowOk(short[] x, int off, double[] xk, int loIdx, int hiIdx)
