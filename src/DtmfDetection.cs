@@ -180,15 +180,11 @@ namespace RalneDor
             // a1 is at least MinPower here, so the ratio is always positive.
             if (a1 > 0) ratio = b1 / a1;
 
-            int loI = 0;
             // a1 was taken from xk, so a match always exists. On equal powers the lower index
             // wins.
-            for (int i = 0; i < 4; i++) if (xk[i] == a1) { loI = i; break; }
-            int hiI = 0;
-            for (int i = 0; i < 4; i++) if (xk[4 + i] == b1) { hiI = i; break; }
-            loIdx = loI;
-            hiIdx = hiI;
-            return KeyTable[loI, hiI];
+            for (int i = 0; i < 4; i++) if (xk[i] == a1) { loIdx = i; break; }
+            for (int i = 0; i < 4; i++) if (xk[4 + i] == b1) { hiIdx = i; break; }
+            return KeyTable[loIdx, hiIdx];
         }
 
         private static void DetectCore(short[] x, int n, StringBuilder result)
