@@ -204,12 +204,11 @@ namespace RalneDor
                 double ratio;
                 int loIdx, hiIdx;
                 int k = FindKey(xk, out ratio, out loIdx, out hiIdx);
-                // FindKey returns 0 for no key, and every key character code is above 5, so k > 5
-                // means a key was found. Only candidate blocks pay for the four extra Goertzel
-                // passes in NarrowOk.
-                if (k > 5 && !NarrowOk(x, off, xk, loIdx, hiIdx)) k = 0;
+                // FindKey returns 0 for no key. Only candidate blocks pay for the four extra
+                // Goertzel passes in NarrowOk.
+                if (k != 0 && !NarrowOk(x, off, xk, loIdx, hiIdx)) k = 0;
 
-                if (k > 5)   // tone
+                if (k != 0)   // tone
                 {
                     if (k == run) { stable++; r2 = r1; r1 = ratio; }
                     else { run = k; stable = 1; r1 = ratio; r2 = -1; emitted = false; }
