@@ -220,7 +220,7 @@ namespace RalneDor
                     if (!emitted && stable >= ConfirmBlocks && RatiosStable(r1, r2, RatioTol))
                     {
                         // Output is capped at 4095 characters; later keys are silently dropped.
-                        if (result.Length < 4095) result.Append((char)k);
+                        if (result.Length < MAXRESULT - 1) result.Append((char)k);
                         emitted = true;
                     }
                 }
